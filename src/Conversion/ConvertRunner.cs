@@ -25,6 +25,11 @@ namespace CreativeTools.Conversion
     public string? Error { get; init; }
   }
 
+  /// <summary>
+  /// Raised once per finished job; done counts the finished jobs so far.
+  /// </summary>
+  public delegate void ProgressCallback(int done, int total, ConvertResult result);
+
   public static class ConversionPipeline
   {
     private static readonly PngAdapter PngAdapterInstance = new();
@@ -40,7 +45,7 @@ namespace CreativeTools.Conversion
         ConvertRequest request,
         ProgressCallback? onProgress = null)
     {
-      var poolSize = Math.Clamp(Environment.ProcessorCount, 1, 8);
+      var poolSize = Math.Max(1, Math.Min(Environment.ProcessorCount, 8));
       using var semaphore = new SemaphoreSlim(poolSize);
       var results = new ConvertResult[jobs.Count];
       var done = 0;

@@ -13,10 +13,10 @@ namespace CreativeTools.Conversion
       try
       {
         using var loaded = new Bitmap(filePath);
+        // The copy made below carries no EXIF tags, so the orientation is applied before it.
+        ApplyExifOrientation(loaded);
         // Working on a copy releases the GDI+ lock on the source file once `loaded` is disposed.
-        var oriented = new Bitmap(loaded);
-        ApplyExifOrientation(oriented);
-        return oriented;
+        return new Bitmap(loaded);
       }
       catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException or System.IO.FileNotFoundException)
       {
