@@ -26,9 +26,16 @@ public static class FileWalker
         if (Directory.Exists(path))
         {
             // Recurses into every subfolder with no depth limit.
-            foreach (var subPath in Directory.EnumerateFileSystemEntries(path))
+            try
             {
-                ExpandPath(subPath, results);
+                foreach (var subPath in Directory.EnumerateFileSystemEntries(path))
+                {
+                    ExpandPath(subPath, results);
+                }
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // A folder the user may not list is skipped; what was found before it stays.
             }
 
             return;

@@ -75,6 +75,7 @@ namespace CreativeTools.Conversion
     private static ConvertResult ConvertOne(ConvertJob job, ConvertRequest request)
     {
       string? tempDecodedPng = null;
+      string? createdOutPath = null;
       try
       {
         var ext = Path.GetExtension(job.SourcePath);
@@ -114,6 +115,7 @@ namespace CreativeTools.Conversion
           {
             outPath = SaveResolver.ResolveOutputPath(job.SourcePath, request.OutExt, request.Save);
             File.Create(outPath).Dispose();
+            createdOutPath = outPath;
           }
 
           var encodeOpts = new EncodeOptions
@@ -149,7 +151,12 @@ namespace CreativeTools.Conversion
       }
       catch (Exception ex)
       {
-        // Only the exception message is kept in the result.
+        // A failed job leaves no output behind, and only the exception message is kept in the result.
+        if (createdOutPath is not null)
+        {
+          File.Delete(createdOutPath);
+        }
+
         return new ConvertResult { SourcePath = job.SourcePath, Success = false, Error = ex.Message };
       }
       finally
