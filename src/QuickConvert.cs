@@ -1,9 +1,7 @@
-using System.Windows;
 using CreativeTools.Conversion;
 using System.IO;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Drawing.Drawing2D;
 
 namespace CreativeTools
 {
@@ -72,9 +70,9 @@ namespace CreativeTools
       }
 
       Logger.Info("即時切り抜き完了", $"success={totalSuccess} failed={totalFailed}");
-      var crop_body = totalFailed == 0 ? $"{totalSuccess}件を{req.Ratio.Label}に切り抜きました"
+      var body = totalFailed == 0 ? $"{totalSuccess}件を{req.Ratio.Label}に切り抜きました"
           : $"{totalSuccess}件成功 / {totalFailed}件失敗（詳細はログを確認してください）";
-      ShowNotification(crop_body);
+      ShowNotification(body);
     }
 
     public static async Task RunResizeAsync(QuickResizeRequest req)
@@ -170,11 +168,11 @@ namespace CreativeTools
 
       var success = results.Count(r => r.Success);
       var failed = results.Count(r => !r.Success);
-      foreach (var failed_result in results.Where(x => !x.Success))
+      foreach (var failedResult in results.Where(x => !x.Success))
       {
         Logger.Error(
             "即時変換に失敗",
-            $"sourcePath={failed_result.SourcePath} error={failed_result.Error}"
+            $"sourcePath={failedResult.SourcePath} error={failedResult.Error}"
         );
       }
       Logger.Info("即時変換完了", $"success={success} failed={failed}");

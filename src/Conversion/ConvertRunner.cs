@@ -84,9 +84,9 @@ namespace CreativeTools.Conversion
 
         Bitmap source;
         // File-based adapters decode through a temporary PNG, which the outer finally deletes.
-        if (inAdapter is IFileFormatAdapter keepGpu)
+        if (inAdapter is IFileFormatAdapter fileInAdapter)
         {
-          tempDecodedPng = keepGpu.DecodeToPng(job.SourcePath);
+          tempDecodedPng = fileInAdapter.DecodeToPng(job.SourcePath);
           source = PngAdapterInstance.Decode(tempDecodedPng);
         }
         else
@@ -124,7 +124,7 @@ namespace CreativeTools.Conversion
             HasAlpha = GdiImageIO.HasRealTransparency(resized),
           };
 
-          if (outAdapter is IFileFormatAdapter encodeGpu)
+          if (outAdapter is IFileFormatAdapter fileOutAdapter)
           {
             // File-based encoders take a PNG path, so the pixels go through a temporary PNG that
             // is deleted even if encoding throws.
@@ -133,7 +133,7 @@ namespace CreativeTools.Conversion
             File.WriteAllBytes(tempEncodePng, pngBytes);
             try
             {
-              encodeGpu.EncodeFromPng(tempEncodePng, outPath, encodeOpts);
+              fileOutAdapter.EncodeFromPng(tempEncodePng, outPath, encodeOpts);
             }
             finally
             {
