@@ -17,7 +17,7 @@ namespace CreativeTools.Conversion
     /// </summary>
     public static IAdapter GetAdapter(string ext) => Normalize(ext) switch
     {
-      "png" => (IAdapter)Png,
+      "png" => Png,
       "jpg" or "jpeg" => Jpeg,
       "bmp" => Bmp,
       "webp" => Webp,
