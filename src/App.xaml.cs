@@ -33,7 +33,7 @@ public partial class App : Application
             Logger.Error("未捕捉の例外", args.ExceptionObject.ToString());
         };
 
-        // 右クリック経由の即時変換(#11) — ウィンドウを開かずに実行して終了する
+        // 右クリック経由の即時変換 — ウィンドウを開かずに実行して終了する
         var quickConvert = CliArgs.ParseQuickConvert(e.Args);
         var quickCrop = CliArgs.ParseQuickCrop(e.Args);
         var quickResize = CliArgs.ParseQuickResize(e.Args);

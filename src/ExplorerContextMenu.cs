@@ -27,7 +27,7 @@ public static class ExplorerContextMenu
     private const string CropStoreName = "CreativeSupportToolCrop";
     private const string ResizeStoreName = "CreativeSupportToolResize";
 
-    // #11のサブメニュー構成: 各サブメニュー配下のverb(CommandStore参照名・表示名・拡張子)
+    // サブメニュー構成: 各サブメニュー配下のverb(CommandStore参照名・表示名・拡張子)
     private static readonly (string storeRef, string label, string extension)[] ConvertVerbs =
     [
         ("01png", "PNGへ変換", "png"),
@@ -91,7 +91,7 @@ public static class ExplorerContextMenu
         }
 
         // Sent once, after all deletions, so Explorer refreshes its menus.
-        SHChangeNotify(SHCNE_ASSOCCHANGED, 0, IntPtr.Zero, IntPtr.Zero);
+        SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
     }
 
     /// <summary>指定した全ルートに登録が存在するか。</summary>
