@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Diagnostics;
 using WpfDragEventArgs = System.Windows.DragEventArgs;
-using WpfControls = System.Windows.Controls;
 using WpfDataFormats = System.Windows.DataFormats;
 using WpfDragDropEffects = System.Windows.DragDropEffects;
 using WpfForms = System.Windows.Forms;
@@ -125,11 +124,10 @@ public partial class MainWindow : Window
         // Makes OnContextMenuToggleChanged ignore the Checked/Unchecked raised by setting
         // IsChecked below.
         _isUpdatingContextMenuToggle = true;
-        var toggle = ContextMenuToggle;
         // The check runs on the thread pool, and the await resumes on the UI thread before the
         // toggle is touched.
         var registered = await Task.Run(() => ExplorerContextMenu.IsRegistered());
-        toggle.IsChecked = registered;
+        ContextMenuToggle.IsChecked = registered;
         _isUpdatingContextMenuToggle = false;
     }
 
